@@ -640,6 +640,7 @@ namespace EnterpriseInstaller
                     // We have an E3 Database and a request for a new ITIED Database
                     // Detach the E3 Database
                     bDatabaseInstall = CommonUtils.DetachDatabase(Common.DestinationServer.FullName, "E3");
+                    Common.DatabaseE3Exists = !bDatabaseInstall;
                 }
 
                 if (bDatabaseInstall)
@@ -1457,7 +1458,7 @@ namespace EnterpriseInstaller
             {
                 sqlProc.StartInfo.FileName = osqlPath;
                 sqlProc.StartInfo.Arguments = "-E -S \"" + sServer + "\" -b -n -d "
-                            + sDbName + " -E -Q \"set IDENTITY_INSERT tblOperator ON IF COL_LENGTH('tblOperator','passDate') IS NULL BEGIN ALTER TABLE tblOperator ADD passDate date NOT NULL DEFAULT CURRENT_TIMESTAMP  END UPDATE tblOperator SET Password='" + passwd + "', passDate = current_timestamp WHERE UserName='iti'  set IDENTITY_INSERT tblOperator Off";
+                            + sDbName + " -E -Q \"set IDENTITY_INSERT tblOperator ON IF COL_LENGTH('tblOperator','passDate') IS NULL BEGIN ALTER TABLE tblOperator ADD passDate date NOT NULL DEFAULT CURRENT_TIMESTAMP  END UPDATE tblOperator SET Password='" + passwd + "', passDate = current_timestamp WHERE UserName='iti'  set IDENTITY_INSERT tblOperator Off\"";
 
                 sqlProc.StartInfo.CreateNoWindow = true;
                 sqlProc.StartInfo.UseShellExecute = false;
@@ -1690,7 +1691,8 @@ namespace EnterpriseInstaller
                 GC.Collect();
                 Thread.Sleep(100);
                 GC.Collect();
-                System.Data.OleDb.OleDbConnection.ReleaseObjectPool();
+                // Mono has no OLE DB and throws NotImplementedException here
+                try { System.Data.OleDb.OleDbConnection.ReleaseObjectPool(); } catch (NotImplementedException) { }
                 GC.Collect();
                 Thread.Sleep(100);
                 GC.Collect();

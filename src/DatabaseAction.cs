@@ -1,0 +1,12 @@
+namespace EnterpriseInstaller
+{
+    /// <summary>
+    /// What setup does with the database
+    /// </summary>
+    public enum DatabaseAction
+    {
+        DoNothing,
+        OverwriteDatabase,
+        UpgradeDatabase
+    }
+}
