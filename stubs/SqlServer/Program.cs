@@ -18,8 +18,8 @@ namespace EnterpriseInstaller.Stubs.SqlServer;
 /// </summary>
 internal static class Program
 {
-    /// <summary>The product version this server reports.</summary>
-    public const string Version = "15.0.2000.5";
+    /// <summary>The product version this server reports: SQL Server 2019, or the one that env SQLSTUB_VERSION names.</summary>
+    public static readonly string Version = Environment.GetEnvironmentVariable("SQLSTUB_VERSION") ?? "15.0.2000.5";
 
     /// <summary>Runs the command line (see the class).</summary>
     private static int Main(string[] args)
