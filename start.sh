@@ -4,16 +4,16 @@
 # MSSQL$E3 and starts it, then runs the wizard (on Xvfb display :99 when no display is set).
 # Arguments go to the wizard, e.g. ./start.sh UI_CS
 set -euo pipefail
-cd "$(dirname "$0")"
-for project in src/EnterpriseInstaller.csproj stubs/*/*.csproj; do
+here=$(cd "$(dirname "$0")" && pwd)
+for project in "$here"/src/EnterpriseInstaller.csproj "$here"/stubs/*/*.csproj; do
     dotnet build -nologo -v q "$project" >/dev/null
 done
-out=src/bin/Debug/net48
-cp stubs/osql/bin/Debug/net48/osql.exe stubs/ServiceProcess/bin/Debug/net48/System.ServiceProcess.dll "$out/"
+out=$here/src/bin/Debug/net48
+cp "$here"/stubs/osql/bin/Debug/net48/osql.exe "$here"/stubs/ServiceProcess/bin/Debug/net48/System.ServiceProcess.dll "$out/"
 
-export MONO_IOMAP=all NTLM_USER_FILE="$PWD/$out/ntlm_user"
+export MONO_IOMAP=all NTLM_USER_FILE="$out/ntlm_user"
 echo ":$(id -un):x" > "$NTLM_USER_FILE"
-mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe --register E3
+mono "$here"/stubs/SqlServer/bin/Debug/net48/SqlServer.exe --register E3
 
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:99
