@@ -55,6 +55,7 @@ namespace EnterpriseInstaller.Tests
         public void Dispose()
         {
             CommonUtils.StopService("MSSQL$E3");
+            Directory.Delete(Root, true);
         }
     }
 
