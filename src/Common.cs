@@ -26,7 +26,7 @@ namespace EnterpriseInstaller
         /// <summary>
         /// Folder the components are installed into
         /// </summary>
-        public static string DestinationPath = Path.Combine(EnvironmentEx.GetFolderPath(EnvironmentEx.SpecialFolderEx.ProgramFiles), "ITI Enterprise");
+        public static string DestinationPath = Path.GetFullPath(Path.Combine(EnvironmentEx.GetFolderPath(EnvironmentEx.SpecialFolderEx.ProgramFiles), "ITI Enterprise"));
 
         #endregion
 

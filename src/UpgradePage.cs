@@ -44,10 +44,16 @@ namespace EnterpriseInstaller
         }
 
         /// <summary>
-        /// Shows the version of the database found
+        /// Shows the version of the database found; overwriting is offered only where the install carries
+        /// it out, when just one of E3 and ITIED exists
         /// </summary>
         public override void ShowPage()
         {
+            rbOverwrite.Enabled = !(Common.DatabaseE3Exists && Common.DatabaseITIEDExists);
+            if (rbOverwrite.Checked && !rbOverwrite.Enabled)
+            {
+                rbUpgrade.Checked = true;
+            }
             lblVersion.Text = string.Format(ResourceStrings.LoadString("EI_UPGRADEPAGE_VERSION"), Common.E3VersionInfo);
         }
 

@@ -105,10 +105,25 @@ namespace EnterpriseInstaller.Stubs.SqlServer
         private void Use(string name)
         {
             string[] d = Catalog.Find(name);
-            if (d == null)
+            SqliteConnection db = null;
+            try
+            {
+                if (d != null)
+                {
+                    db = new SqliteConnection("Data Source=" + Catalog.Local(d[1]));
+                    db.Open();
+                    using (var schema = new SqliteCommand("SELECT count(*) FROM sqlite_master", db))
+                        schema.ExecuteScalar();
+                }
+            }
+            catch (SqliteException)
+            {
+                db.Dispose();
+                db = null;
+            }
+            // A database that is not attached, or whose data file is not a database, refuses the login
+            if (db == null)
                 throw new SqlError(4060, "Cannot open database \"" + name + "\" requested by the login. The login failed.");
-            var db = new SqliteConnection("Data Source=" + Catalog.Local(d[1]));
-            db.Open();
             if (_db != null)
                 _db.Dispose();
             _db = db;

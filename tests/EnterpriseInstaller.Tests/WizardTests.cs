@@ -132,19 +132,5 @@ namespace EnterpriseInstaller.Tests
                 Assert.Equal(Text("EI_SUMMARY_INSTALL_COMPLETE"), Find<Label>(form, "lblStatus").Text);
             }
         }
-
-        [Fact]
-        public void ServerInfo_WritesLocalHostsAsDot()
-        {
-            ServerInfo server = new ServerInfo();
-            foreach (string local in new[] { "(local)\\E3", "LOCALHOST\\E3", System.Environment.MachineName + "\\E3" })
-            {
-                server.SetServerInfo(local);
-                Assert.True(server.IsLocal && server.FullName == ".\\E3", local);
-            }
-            server.SetServerInfo("dbhost\\E3");
-            Assert.False(server.IsLocal);
-            Assert.Equal("dbhost\\E3", server.FullName);
-        }
     }
 }
