@@ -98,8 +98,9 @@ namespace EnterpriseInstaller
 
             try // Last attempt just try connecting to the default instance,
             {
-                // Reached when no listed service answered; instance is whatever the last service
-                // iteration left, usually empty, which matches the default instance tried here.
+                // Reached when no listed service answered; instance is cleared so that it names the
+                // default instance tried here, not whatever the last service iteration left.
+                instance = string.Empty;
                 return CanOpenDBConnection(".", "master", false);
             }
             catch // Default instance not found.
@@ -253,8 +254,10 @@ namespace EnterpriseInstaller
                 //
                 // at this point, we know this database already exists.
                 // check to see if it's been detached, but left in place.
+                // One that can't be opened keeps the master connection for the role query below,
+                // and the check after it offers to detach it.
                 //
-                if (retCode == true)
+                if (retCode == true && CanOpenDBConnection(serverName, databaseName, useSqlAuthentication))
                 {
                     // The old command is dropped because its connection string is about to change;
                     // a command bound to the reopened connection is built below.
@@ -347,7 +350,8 @@ namespace EnterpriseInstaller
             catch (Exception e)
             {
                 // Any error leaves retCode as set so far and the role flags as found so far, after
-                // the user sees the message.
+                // the user sees the message; a connection still held is released.
+                sqlConn?.Dispose();
                 MessageBox.Show(e.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Stop);
             }
 
@@ -367,11 +371,12 @@ namespace EnterpriseInstaller
         public static string GetE3Version(string server)
         {
             string retCode = "";
+            SqlConnection conn = null;
             try
             {
                 // The database name E3 is fixed and only integrated security is used, regardless
                 // of how DatabaseExists connected.
-                SqlConnection conn = new SqlConnection("Integrated Security=SSPI;Persist Security Info=False;Pooling=false;Initial Catalog=E3;Data Source=" + server);
+                conn = new SqlConnection("Integrated Security=SSPI;Persist Security Info=False;Pooling=false;Initial Catalog=E3;Data Source=" + server);
                 conn.Open();
                 SqlCommand sqlCmd = new SqlCommand("SELECT DBVersion FROM tblPreferencesLU", conn);
                 sqlCmd.CommandType = CommandType.Text;
@@ -392,6 +397,7 @@ namespace EnterpriseInstaller
             }
             catch (Exception e)
             {
+                conn?.Dispose();
                 MessageBox.Show((IWin32Window)(Form.ActiveForm), ResourceStrings.LoadString("EI_MSG_ERRREADING_DBVERSION") + e.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Stop);
                 retCode = "";
             }
@@ -434,15 +440,22 @@ namespace EnterpriseInstaller
             // The connection targets master so that the session itself is not holding the database
             // being detached.
             SqlConnection conn = new SqlConnection(String.Format("Integrated Security=SSPI;Pooling=false;Persist Security Info=False;Initial Catalog={0};Data Source=" + serverName, "master"));
-            conn.Open();
-            SqlCommand sqlCommand = new SqlCommand("sp_detach_db", conn);
-            sqlCommand.CommandType = CommandType.StoredProcedure;
-            sqlCommand.Parameters.AddWithValue("@dbname", dbName);
-            SqlDataReader dr = sqlCommand.ExecuteReader();
-            dr.Close();
             bool retVal = true;
-            conn.Close();
-            conn.Dispose();
+            try
+            {
+                conn.Open();
+                SqlCommand sqlCommand = new SqlCommand("sp_detach_db", conn);
+                sqlCommand.CommandType = CommandType.StoredProcedure;
+                sqlCommand.Parameters.AddWithValue("@dbname", dbName);
+                SqlDataReader dr = sqlCommand.ExecuteReader();
+                dr.Close();
+            }
+            finally
+            {
+                // Released on a failed detach too, before the exception reaches the caller
+                conn.Close();
+                conn.Dispose();
+            }
             conn = null;
             return retVal;
         }

@@ -651,11 +651,13 @@ namespace EnterpriseInstaller
                         {
                             DisplaySummary(ResourceStrings.LoadString("EI_SUMMARY_DBBEGIN"));
                             RunProcAndWaitForExit(Path.Combine(Common.SourcePath, "E4DatabaseSetup.exe"), "/silent /DIR=\"" + Common.DestinationPath + "\\Database\"");
-                            RunDbInstall();
-                            RunDbUserScript();
-                            Common.E3VersionInfo = new Version(CommonUtils.GetE3Version(Common.LocalServer.FullName));
-                            RunDbUpgradeScripts();
-                            DisplaySummary(ResourceStrings.LoadString("EI_SUMMARY_DBSUCCESS"));
+                            if (RunDbInstall())
+                            {
+                                RunDbUserScript();
+                                Common.E3VersionInfo = new Version(CommonUtils.GetE3Version(Common.DestinationServer.FullName));
+                                RunDbUpgradeScripts();
+                                DisplaySummary(ResourceStrings.LoadString("EI_SUMMARY_DBSUCCESS"));
+                            }
                         }
                         else
                         {
@@ -901,7 +903,7 @@ namespace EnterpriseInstaller
             return false;
         }
 
-        private void RunDbInstall()
+        private bool RunDbInstall()
         {
             string serverName = Common.DestinationServer.FullName;
             if (serverName != null && serverName.Length > 0)
@@ -911,8 +913,9 @@ namespace EnterpriseInstaller
                 string strConn = "Data Source=" + serverName + ";Initial Catalog=MASTER;Integrated Security=SSPI";
 
                 // Now carry out the sp_attachdb operations
-                AttachDatabase(strConn);
+                return AttachDatabase(strConn) == 0;
             }
+            return false;
         }
 
         private void RunDbUserScript()
@@ -1383,6 +1386,8 @@ namespace EnterpriseInstaller
                 {
                     Application.DoEvents();
                 }
+                // waits until the redirected output has all been read
+                sqlProc.WaitForExit();
 
                 ret = osql_StdOut;
 
@@ -1483,6 +1488,8 @@ namespace EnterpriseInstaller
                 {
                     Application.DoEvents();
                 }
+                // waits until the redirected output has all been read
+                sqlProc.WaitForExit();
 
                 ret = osql_StdOut;
 
@@ -1649,6 +1656,7 @@ namespace EnterpriseInstaller
         private bool RenameDatabase(string serverName, string dbName, string newDbName)
         {
             string user = "";
+            SqlConnection cnSql = null;
 
             try
             {
@@ -1698,7 +1706,7 @@ namespace EnterpriseInstaller
                 GC.Collect();
 
                 // SQL Server connection string
-                SqlConnection cnSql = new SqlConnection();
+                cnSql = new SqlConnection();
                 cnSql.ConnectionString = string.Format(strConn, "MASTER");
                 cnSql.Open();
 
@@ -1772,6 +1780,7 @@ namespace EnterpriseInstaller
             }
             catch (Exception ex)
             {
+                cnSql?.Dispose();
                 if (user.Length > 0)
                 {
                     // log a version of SQLException

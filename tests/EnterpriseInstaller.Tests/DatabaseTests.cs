@@ -108,7 +108,7 @@ namespace EnterpriseInstaller.Tests
         private static extern int setenv(string name, string value, int overwrite);
 
         [Fact]
-        public void DatabaseExists_OnAServerOlderThan2008_AsksTwiceThenDetaches()
+        public void DatabaseExists_OnAServerOlderThan2008OrThatCannotBeOpened_AsksTwiceThenDetaches()
         {
             MakeDatabaseFiles(database, "4.1.0.0");
             Attach("E3", Path.Combine(database, "E3_Data.mdf"));
@@ -131,6 +131,15 @@ namespace EnterpriseInstaller.Tests
                 setenv("SQLSTUB_VERSION", "15.0.2000.5", 1);
                 Machine.StartSqlServer();
             }
+
+            Attach("E3", Path.Combine(database, "E3_Data.mdf"));
+            File.WriteAllText(Path.Combine(database, "E3_Data.mdf"), "damaged");
+            using (Dialogs dialogs = new Dialogs(DialogResult.Yes, DialogResult.Yes))
+            {
+                Assert.False(CommonUtils.DatabaseExists(".", "E3", false));
+                Assert.Equal(new[] { string.Format(Text("EI_MSG_DATABASE_PROB_DETECTED_PRE"), "E3") + Environment.NewLine + Environment.NewLine + Text("EI_MSG_DATABASE_PROB_DETECTED_SUF2"), string.Format(Text("EI_MSG_DATALOST"), "E3") }, dialogs.Shown);
+            }
+            Assert.False(CommonUtils.DatabaseExists(".", "E3", false));
         }
 
         [Fact]
@@ -138,8 +147,15 @@ namespace EnterpriseInstaller.Tests
         {
             using (Dialogs dialogs = new Dialogs(DialogResult.No))
             {
+                // The database goes to another server than the local instance
                 frmMain form = StartWizard();
-                InstallDatabase(form, null);
+                Find<RadioButton>(form, "rbRemote").Checked = true;
+                Find<TextBox>(form, "txtServer").Text = "(local)";
+                Click(form, "btnNext");
+                Common.LocalServer.SetServerInfo(".\\OTHER");
+                Find<CheckBox>(form, "chkUI").Checked = Find<CheckBox>(form, "chkJobServer").Checked = Find<CheckBox>(form, "chkCommServer").Checked = false;
+                Click(form, "btnNext");
+                Click(form, "btnNext");
 
                 Assert.Equal(new[] { "E4DatabaseSetup.exe /silent /DIR=" + Destination + "\\Database" }, Ran);
                 string e3 = Path.Combine(database, "E3_Data.mdf");
@@ -156,6 +172,7 @@ namespace EnterpriseInstaller.Tests
                 Assert.Equal(new[] { Text("EI_DBUPDATE_FAILED") }, dialogs.Shown);
                 Assert.Contains(Text("EI_SUMMARY_FAILED") + ": E3_StoredProcedures.sql", Summary(form));
                 Assert.Contains(Text("EI_SUMMARY_DBSUCCESS"), Summary(form));
+                Assert.Equal(new Version(4, 1, 0, 0), Common.E3VersionInfo);
             }
         }
 
