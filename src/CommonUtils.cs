@@ -398,7 +398,7 @@ namespace EnterpriseInstaller
             catch (Exception e)
             {
                 conn?.Dispose();
-                MessageBox.Show((IWin32Window)(Form.ActiveForm), ResourceStrings.LoadString("EI_MSG_ERRREADING_DBVERSION") + e.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                MessageBox.Show(Form.ActiveForm, ResourceStrings.LoadString("EI_MSG_ERRREADING_DBVERSION") + e.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Stop);
                 retCode = "";
             }
             Trace.WriteLine(string.Format("GetE3Version()  found version '{0}' on server '{1}'", retCode, server));

@@ -1194,7 +1194,7 @@ namespace EnterpriseInstaller
                 }
             }
 
-            CommonUtils.LogSetupMessage(string.Format("Finished DbUpgrade scripts"));
+            CommonUtils.LogSetupMessage("Finished DbUpgrade scripts");
 
             (FindWizardPage("SummaryPage") as SummaryPage).ProgressChangeToMarquee();
         }
@@ -1214,7 +1214,7 @@ namespace EnterpriseInstaller
                 XmlDocument panelXmlDoc = new XmlDocument();
                 panelXmlDoc.Load(script.Filename);
 
-                int panelID = Convert.ToInt32("310");
+                int panelID = 310;
 
                 // SQL Server connection string
                 using (SqlConnection sqlConnection = new SqlConnection(strConn))
