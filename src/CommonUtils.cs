@@ -440,7 +440,6 @@ namespace EnterpriseInstaller
             // The connection targets master so that the session itself is not holding the database
             // being detached.
             SqlConnection conn = new SqlConnection(String.Format("Integrated Security=SSPI;Pooling=false;Persist Security Info=False;Initial Catalog={0};Data Source=" + serverName, "master"));
-            bool retVal = true;
             try
             {
                 conn.Open();
@@ -457,7 +456,7 @@ namespace EnterpriseInstaller
                 conn.Dispose();
             }
             conn = null;
-            return retVal;
+            return true;
         }
         #endregion Database Methods
 
@@ -564,13 +563,11 @@ namespace EnterpriseInstaller
                 // Open file
                 StreamReader sr = new StreamReader(logFilePath, UnicodeEncoding.Unicode);
                 // Read file contents
-                string fileContents;
-                fileContents = sr.ReadToEnd();
+                string fileContents = sr.ReadToEnd();
                 // Close
                 sr.Close();
                 // Find "MainEngineThread is returning 1618"
-                int idx = 0;
-                idx = fileContents.LastIndexOf("MainEngineThread is returning ");
+                int idx = fileContents.LastIndexOf("MainEngineThread is returning ");
                 // A marker at the very start of the file (index 0) is ignored, just like no marker
                 // at all.
                 if (idx > 0)

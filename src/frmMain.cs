@@ -542,7 +542,7 @@ namespace EnterpriseInstaller
 
             if (Common.InstallComponentDatabaseEngine)
             {
-                string strFile = "?";
+                string strFile;
 
                 if (Common.IsVista || (Common.DatabaseEngineType == "SQLEXPRESS"))
                 {
@@ -699,8 +699,7 @@ namespace EnterpriseInstaller
             {
                 if (File.Exists(Path.Combine(Common.CurrentApplicationPath, "E3Upgrade.exe")))
                 {
-                    string szArguments = "";
-                    szArguments = Common.DestinationServer.FullName + " ITIED22 " + Common.DestinationServer.FullName + " ITIED";
+                    string szArguments = Common.DestinationServer.FullName + " ITIED22 " + Common.DestinationServer.FullName + " ITIED";
                     RunProcAndWaitForExit(Path.Combine(Common.CurrentApplicationPath, "E3Upgrade.exe"), szArguments);
                 }
                 else
@@ -1377,9 +1376,6 @@ namespace EnterpriseInstaller
                 // launch sql script execution
                 sqlProc.Start();
 
-                // output string
-                string ret = "";
-
                 sqlProc.BeginOutputReadLine();
 
                 while (!sqlProc.WaitForExit(100))
@@ -1389,8 +1385,6 @@ namespace EnterpriseInstaller
                 // waits until the redirected output has all been read
                 sqlProc.WaitForExit();
 
-                ret = osql_StdOut;
-
                 if (sqlProc.ExitCode == 0)
                 {
                     retVal = true;
@@ -1399,7 +1393,7 @@ namespace EnterpriseInstaller
                 {
                     // output sql script execution result
                     DisplaySummary(ResourceStrings.LoadString("EI_SUMMARY_FAILED") + ": " + Path.GetFileName(sqlFile));
-                    DisplaySummary(ret);
+                    DisplaySummary(osql_StdOut);
                 }
 
             }
@@ -1479,9 +1473,6 @@ namespace EnterpriseInstaller
                 // launch sql script execution
                 sqlProc.Start();
 
-                // output string
-                string ret = "";
-
                 sqlProc.BeginOutputReadLine();
 
                 while (!sqlProc.WaitForExit(100))
@@ -1491,8 +1482,6 @@ namespace EnterpriseInstaller
                 // waits until the redirected output has all been read
                 sqlProc.WaitForExit();
 
-                ret = osql_StdOut;
-
                 if (sqlProc.ExitCode == 0)
                 {
                     retVal = true;
@@ -1501,7 +1490,7 @@ namespace EnterpriseInstaller
                 {
                     // output sql script execution result
                     DisplaySummary(ResourceStrings.LoadString("EI_SUMMARY_FAILED") + ": Password update");
-                    DisplaySummary(ret);
+                    DisplaySummary(osql_StdOut);
                 }
 
             }
